@@ -420,9 +420,7 @@ namespace Server
         public bool Close_all_gardens()
         {
             List<byte> config = new List<byte>();
-            // No case in Analyze_incoming_miscellaneous_message handles Get_ate_parameters'
-            // neighbour Ate_config_garden, so that command never sets the acknowledge event.
-            // Close_all_garden is handled.
+            // Close_all_garden is acknowledge-only, handled in Analyze_incoming_miscellaneous_message.
             if (Robot_send_miscellaneous((int)MiscellaneousType.Close_all_garden, config, true, 500))
             {
                 return true;
@@ -647,6 +645,7 @@ namespace Server
               // waiting sender.
               case MiscellaneousType.Set_configuration_port_input_output:
               case MiscellaneousType.Set_port_enable_disable:
+              case MiscellaneousType.Ate_config_garden:
               case MiscellaneousType.Close_all_garden:
               case MiscellaneousType.Open_leds:
               case MiscellaneousType.Switch_garden_type:

@@ -124,6 +124,8 @@ namespace Server
                     // The event is set once per byte, but an AutoResetEvent holds no count.
                     // Several quick Sets wake one waiter only once.
                     Incoming_byte_auto_reset_event.Set();
+                    // The firmware programmer's receive loop waits on its own event.
+                    Incoming_byte_software_programmer_auto_reset_event?.Set();
                 }
             }
             catch (Exception) { }
