@@ -20,11 +20,11 @@ namespace Server
         //******************************************************
         // Constants
         //******************************************************
-        public const byte ROBOT_PACKET_START_BYTE = 0xAA;
+        private const byte ROBOT_PACKET_START_BYTE = 0xAA;
         /// <summary>
         /// The message type that the server's requests carry.
         /// </summary>
-        public const byte ROBOT_PACKET_MESSAGE_TYPE_REQUEST = 0;
+        private const byte ROBOT_PACKET_MESSAGE_TYPE_REQUEST = 0;
         /// <summary>
         /// The bytes before the payload: start, length, type, id and two indications.
         /// </summary>
