@@ -77,11 +77,11 @@ namespace Robot
 
         public static void Main(string[] args)
         {
+            uint[] version = (args.Length > 2 ? args[2] : "1.0.0").Split('.').Select(uint.Parse).ToArray();
+            foreach (FwType target in Enum.GetValues<FwType>())
+                current[target] = new FwInfo { Target = target, Major = version[0], Minor = version[1], Patch = version[2] };
             if (args.Length > 1 && args[0] == "usb")
             {
-                uint[] version = (args.Length > 2 ? args[2] : "1.0.0").Split('.').Select(uint.Parse).ToArray();
-                foreach (FwType target in Enum.GetValues<FwType>())
-                    current[target] = new FwInfo { Target = target, Major = version[0], Minor = version[1], Patch = version[2] };
                 File.WriteAllText("Win32_PnPEntity", "STMicroelectronics Virtual COM Port (" + args[1] + ")\n");
                 Open_port(args[1]);
                 connected = true;

@@ -26,10 +26,14 @@ namespace Server.Tests
         public void Ble_scan_then_connect_and_a_command_through_the_bridge()
         {
             using Stand_in bridge = new Stand_in("ble", "Mo1001,Mo??02,Mo1001,Mo1003");
-            string output = bridge.Run_server("scan\nconnect Mo1003\nclose_all\ndisconnect\nclose_all\nterminate\nquit\n", "ble");
+            File.WriteAllBytes(Path.Combine(bridge.Directory_path, "image.bin"), new byte[5000]);
+            string output = bridge.Run_server(
+                "scan\nconnect Mo1003\nupgrade image.bin UI_app 3.2.1\nclose_all\ndisconnect\nclose_all\nterminate\nquit\n", "ble");
 
-            // Not connected, the board answers nothing and the command times out.
-            Assert.Equal("Mo1001,Mo1003\nsent\nacknowledged\nsent\nno acknowledge\nsent\n", output);
+            // The robot behind the bridge has the updater; not connected, the board answers
+            // nothing and the command times out.
+            Assert.StartsWith("Mo1001,Mo1003\nsent\n", output);
+            Assert.EndsWith("Ui app : upgarde success\nacknowledged\nsent\nno acknowledge\nsent\n", output);
         }
     }
 }
