@@ -65,8 +65,8 @@ namespace Server
             // Any constructor call makes this object the shared instance, even outside the
             // Instance method.
             instance = this;
-            // The event starts signalled, but Wait_for_acknowledge resets it before waiting, so an
-            // old signal never counts as an acknowledge.
+            // The event starts signalled, but Robot_send_miscellaneous takes any signal left before
+            // it sends, so an old signal never counts as an acknowledge.
             Acknowledge_recived_auto_reset_event = new System.Threading.AutoResetEvent(true);
             // The A2D array holds 14 values. Analyze_incoming_a2d_message writes into it by the
             // sensor count in the packet.
@@ -706,9 +706,7 @@ namespace Server
         //===============================================================
         public override bool Wait_for_acknowledge(int max_waiting_time = 500)
         {
-            // The reset drops any acknowledge that came before this call. If the reply arrives
-            // before the caller reaches here, it is lost and the wait times out.
-            Acknowledge_recived_auto_reset_event.Reset();
+            // An acknowledge that came after the request but before this call still counts.
             if (!Acknowledge_recived_auto_reset_event.WaitOne(max_waiting_time))
             {
                 return false;

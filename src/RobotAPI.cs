@@ -175,6 +175,8 @@ namespace Server
         //===============================================================
         public bool Robot_send_miscellaneous(int sub_message_id, List<byte> config, bool wait_for_acknowledge, int wait_time)
         {
+            // An acknowledge left from before is taken now, so only this request's reply counts.
+            if (wait_for_acknowledge) Wait_for_acknowledge(0);
             Robot_packet_send(
                 Robot_prepare_packet_to_send(
                     (int)AteAPI.ApiMessageId.Miscellaneous,

@@ -226,9 +226,9 @@ namespace Server
                     {
                         Serial_port_stream.DiscardInBuffer();
                         Serial_port_stream.Close();
-                        // After a close that works, IsOpen is false, so a good close returns false
+                        // After a close that works, IsOpen is false, so a good close returns true
                         // here.
-                        return Serial_port_stream.IsOpen;
+                        return !Serial_port_stream.IsOpen;
                     }
                 }
                 catch (Exception error)
@@ -460,17 +460,14 @@ namespace Server
             var offset = 0;
             var count = 0;
             stopwatch.Start();
-            // Reading stops once the stream is empty or two seconds have passed, whichever is
-            // first.
-            while (Serial_port_stream.BytesToRead > 0 && (stopwatch.ElapsedMilliseconds < timeout))
+            // Reading stops once the stream is empty, the buffer is full or two seconds have
+            // passed, whichever is first.
+            while (Serial_port_stream.BytesToRead > 0 && offset < buffer.Length && (stopwatch.ElapsedMilliseconds < timeout))
             {
-                // If more bytes are waiting than the buffer has room left, Read goes past the end
-                // of the buffer.
-                count = Serial_port_stream.BytesToRead;
-                // The value Read returns is not checked, so offset moves by count even if fewer
-                // bytes were read.
-                Serial_port_stream.Read(buffer, offset, count);
-                offset += count;
+                // No more is asked for than the buffer has room left.
+                count = Math.Min(Serial_port_stream.BytesToRead, buffer.Length - offset);
+                // Offset moves by the bytes Read really gave.
+                offset += Serial_port_stream.Read(buffer, offset, count);
             }
             stopwatch.Restart();
             stopwatch.Stop();

@@ -43,6 +43,9 @@ namespace Server.Tests
             lock (bench.Events)
                 Assert.Equal(new[] { "COM7" }, bench.Events.OfType<ServerSettingEvent>().First().Server_com_ports);
             Assert.True(bench.Device.Is_open());
+            // Closed, it opens again on the next command.
+            Assert.True(bench.Device.Close());
+            Assert.True(Ate.Close_all_gardens());
         }
 
         [Fact]
@@ -133,7 +136,7 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void A_frame_with_a_bad_checksum_is_dropped()
+        public void A_frame_with_a_bad_checksum_is_dropped_and_an_early_acknowledge_counts()
         {
             // Close_all_garden's acknowledge, as the link's incoming handler stores it.
             byte[] acknowledge = { 0xAA, 2, 0, 22, 0, 0, 0, 0x4B, 0xFF ^ 0x4B };
@@ -141,19 +144,19 @@ namespace Server.Tests
             bad_checksum[^1] ^= 1;
             Assert.False(Acknowledged_after_receiving(bad_checksum));
             Assert.True(Acknowledged_after_receiving(acknowledge));
+
+            // The reply that comes before the sender waits.
+            bench.Receive(acknowledge);
+            Thread.Sleep(200);
+            Assert.True(Ate.Wait_for_acknowledge(1000));
         }
 
         private bool Acknowledged_after_receiving(byte[] frame)
         {
+            Ate.Wait_for_acknowledge(0);
             Task<bool> waiting = Task.Run(() => Ate.Wait_for_acknowledge(1000));
             Thread.Sleep(200);
-            CommunicationType device = bench.Device;
-            foreach (byte incoming_byte in frame)
-            {
-                device.Incomming_buffer[device.Receive_buffer_cyclic_index] = incoming_byte;
-                device.Receive_buffer_cyclic_index = (device.Receive_buffer_cyclic_index + 1) % CommunicationType.COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
-            }
-            device.Incoming_byte_auto_reset_event.Set();
+            bench.Receive(frame);
             return waiting.Result;
         }
     }

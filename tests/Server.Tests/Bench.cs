@@ -102,6 +102,20 @@ namespace Server.Tests
             Programmer = RkSoftwareProgrammer.Instance(ref Device);
         }
 
+        /// <summary>
+        /// Puts the frame in the link's cyclic buffer as its incoming handler does.
+        /// </summary>
+        public void Receive(byte[] frame)
+        {
+            foreach (byte incoming_byte in frame)
+            {
+                Device.Incomming_buffer[Device.Receive_buffer_cyclic_index] = incoming_byte;
+                Device.Receive_buffer_cyclic_index = (Device.Receive_buffer_cyclic_index + 1) % CommunicationType.COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
+            }
+            Device.Incoming_byte_auto_reset_event.Set();
+            Device.Incoming_byte_software_programmer_auto_reset_event.Set();
+        }
+
         public void Dispose()
         {
             Device.Close();
