@@ -56,15 +56,15 @@ namespace Server
             {
                 if (Search_enable)
                 {
-                    // The list is rebuilt on every data event, so only names in the latest chunk
-                    // stay. A reply split across two events keeps just the second part.
+                    // The list is rebuilt on every data event from all the reply text since Scan,
+                    // so a reply split across several events keeps every name.
                     Robot_ble_list = new List<string>();
 
                     // While scanning, the reply is read as text here and the base handler never
                     // sees these bytes.
                     SerialPort Current_Port = sender as SerialPort;
 
-                    string data = Current_Port.ReadExisting();
+                    string data = Scan_reply += Current_Port.ReadExisting();
 
                     // Replies are comma separated, and each field may hold one robot name.
                     foreach (string d in data.Split(',').ToList())
@@ -117,6 +117,7 @@ namespace Server
             {
                 // This must be set before the write so the reply is caught by the scan branch of
                 // Incoming_Handler.
+                Scan_reply = string.Empty;
                 Search_enable = true;
 
                 // The buffer is six bytes but only five are filled, so the last byte stays zero
@@ -216,5 +217,9 @@ namespace Server
         //******************************************************
         public bool Search_enable;
         public List<string> Robot_ble_list;
+        /// <summary>
+        /// The text of the scan reply received so far.
+        /// </summary>
+        private string Scan_reply;
     }
 }

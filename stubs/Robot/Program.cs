@@ -175,8 +175,14 @@ namespace Robot
             Console.WriteLine("request " + command);
             if (command == "$SCAN")
             {
-                byte[] answer = Encoding.ASCII.GetBytes(robot_names);
-                write(master, answer, answer.Length);
+                // Each robot is answered as the scan finds it, so the reply comes in pieces.
+                string[] names = robot_names.Split(',');
+                for (int i = 0; i < names.Length; i++)
+                {
+                    byte[] answer = Encoding.ASCII.GetBytes(i == 0 ? names[i] : "," + names[i]);
+                    write(master, answer, answer.Length);
+                    Thread.Sleep(100);
+                }
                 Console.WriteLine("answer " + robot_names);
             }
             else if (command.StartsWith("$CONNECT "))
