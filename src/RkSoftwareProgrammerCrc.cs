@@ -57,9 +57,9 @@ namespace Server
 
         /// <summary>
         /// Takes the bytes in 4-byte big-endian words from crc_offset onward and adds them to
-        /// crc_calc. It then runs the CRC over all of crc_calc, continuing from the current crc
-        /// state. The array length needs to be a multiple of 4, or Array.Copy throws on the last
-        /// partial word.
+        /// crc_calc. It then runs the CRC over all of crc_calc from the initial crc, so each call
+        /// gives the crc of every word gathered so far. The array length needs to be a multiple
+        /// of 4, or Array.Copy throws on the last partial word.
         /// </summary>
         uint Crc_stm32_fast(byte[] byte_arr, string algoritem, string byte_order, ref int crc_offset, ref List<int> crc_calc)
         {
@@ -80,6 +80,7 @@ namespace Server
 
             long tbl_idx;
 
+            crc = crc_reset;
             for (int j = 0; j < crc_calc.Count; j++)
             {
                 var word = (uint)crc_calc.ElementAt(j);
@@ -97,12 +98,12 @@ namespace Server
 
         /// <summary>
         /// Checksum is the byte sum mod 256 with its bits inverted. For example, bytes 01 02 sum to
-        /// 03, giving 0xFC. message_id does not affect the result. An empty list has length 1 and
-        /// reads parameters[0], which throws.
+        /// 03, giving 0xFC. message_id does not affect the result. An empty list sums to 0, giving
+        /// 0xFF.
         /// </summary>
         public static int Encode(int message_id, List<byte> parameters)
         {
-            int len = 1;
+            int len = 0;
             if (parameters.Count > 0)
                 len = parameters.Count;
 

@@ -23,14 +23,17 @@ namespace Server
 
 
         /// <summary>
-        /// Reads elements until this type's closing tag. Any node without a Name attribute throws
-        /// FormatException, and a missing Value is stored as null.
+        /// Reads elements until the closing tag of the element that wraps them, whatever its name,
+        /// then reads past it. Any node without a Name attribute throws FormatException, and a
+        /// missing Value is stored as null.
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            while (reader.Read() &&
+            string wrapper_name = reader.LocalName;
+            bool is_empty = reader.IsEmptyElement;
+            while (!is_empty && reader.Read() &&
                 (reader.NodeType != XmlNodeType.EndElement ||
-                reader.LocalName != this.GetType().Name))
+                reader.LocalName != wrapper_name))
             {
                 var key = reader["Name"];
                 if (key == null)
@@ -38,6 +41,7 @@ namespace Server
                 var value = reader["Value"];
                 this[key] = value;
             }
+            reader.Read();
         }
 
 

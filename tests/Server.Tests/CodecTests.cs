@@ -16,7 +16,7 @@ namespace Server.Tests
             Assert.Equal(0xFC, RkSoftwareProgrammerCrc.Encode(50, new List<byte> { 0x01, 0x02 }));
             Assert.Equal(0xFE, RkSoftwareProgrammerCrc.Encode(22, new List<byte> { 0xFF, 0x02 }));
             Assert.Equal(0xEF, RkSoftwareProgrammerCrc.Encode(1, new List<byte> { 0x10 }));
-            Assert.Throws<ArgumentOutOfRangeException>(() => RkSoftwareProgrammerCrc.Encode(1, new List<byte>()));
+            Assert.Equal(0xFF, RkSoftwareProgrammerCrc.Encode(50, new List<byte>()));
         }
 
         [Fact]
@@ -32,6 +32,13 @@ namespace Server.Tests
             crc_calc = new List<int>();
             new RkSoftwareProgrammerCrc().Crc_compute(bytes.Take(4).ToArray(), ref crc_offset, ref crc_calc, "stm32fast");
             Assert.Equal(0x49E3C2FBu, new RkSoftwareProgrammerCrc().Crc_compute(bytes, ref crc_offset, ref crc_calc, "stm32fast"));
+
+            // One instance, called again as the data grows.
+            RkSoftwareProgrammerCrc rolling = new RkSoftwareProgrammerCrc();
+            crc_offset = 0;
+            crc_calc = new List<int>();
+            rolling.Crc_compute(bytes.Take(4).ToArray(), ref crc_offset, ref crc_calc, "stm32fast");
+            Assert.Equal(0x49E3C2FBu, rolling.Crc_compute(bytes, ref crc_offset, ref crc_calc, "stm32fast"));
         }
 
         [Fact]
@@ -63,6 +70,22 @@ namespace Server.Tests
             InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => serializer.Deserialize(
                 new StringReader("<SerializableStringDictionary><Pair Value=\"COM7\" /></SerializableStringDictionary>")));
             Assert.IsType<FormatException>(error.InnerException);
+
+            // As a property, under its own element name, and empty.
+            XmlSerializer settings_serializer = new XmlSerializer(typeof(Settings));
+            writer = new StringWriter();
+            settings_serializer.Serialize(writer, new Settings { Ports = dictionary, Empty = new SerializableStringDictionary(), Robot = "Mo1001" });
+            Settings settings = (Settings)settings_serializer.Deserialize(new StringReader(writer.ToString()));
+            Assert.Equal("COM7", settings.Ports["port"]);
+            Assert.Equal(0, settings.Empty.Count);
+            Assert.Equal("Mo1001", settings.Robot);
+        }
+
+        public class Settings
+        {
+            public SerializableStringDictionary Ports;
+            public SerializableStringDictionary Empty;
+            public string Robot;
         }
     }
 }
