@@ -56,8 +56,6 @@ namespace Server
                     Console.WriteLine("error: " + error.Message);
                 }
             }
-            // The firmware programmer's receive thread never ends.
-            Environment.Exit(0);
         }
 
         private static void Run_command(AteAPI ate, string[] words)

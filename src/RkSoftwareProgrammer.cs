@@ -63,7 +63,7 @@ namespace Server
 
         /// <summary>
         /// Returns the single shared programmer, creating it under the lock on first use. Later
-        /// calls only swap in the given communication device and keep the receive thread and events
+        /// calls swap in the given communication device and keep the receive thread and events
         /// already made.
         /// </summary>
         public static RkSoftwareProgrammer Instance(ref CommunicationType communication_device)
@@ -89,6 +89,8 @@ namespace Server
 
         public void Set_Communication_Type(ref CommunicationType communication_device)
         {
+            // The device then sets the event that the receive loop waits on.
+            communication_device.Incoming_byte_software_programmer_auto_reset_event = Incoming_auto_reset_event;
             Communication_device = communication_device;
         }
 
@@ -101,6 +103,8 @@ namespace Server
         public RkSoftwareProgrammer(ref CommunicationType communication_device)
         {
             incoming_communication_buffer_handler_thread = new Thread(Incoming_communication_handler);
+            // A background thread, so it does not keep the process alive.
+            incoming_communication_buffer_handler_thread.IsBackground = true;
             incoming_communication_buffer_handler_thread.Start();
             incoming_packet_auto_reset_event = new AutoResetEvent(false);
 
@@ -271,7 +275,18 @@ namespace Server
         {
 
             response_data = new Dictionary<DfuMessage.MessageTypeOneofCase, DfuMessage>();
-            var df = DfuMessage.Parser.ParseFrom(parameters.ToArray());
+            DfuMessage df;
+            try
+            {
+                df = DfuMessage.Parser.ParseFrom(parameters.ToArray());
+            }
+            catch (InvalidProtocolBufferException error)
+            {
+                // A frame that passes the checksum but is no DfuMessage is dropped, so the
+                // waiting sender times out.
+                Manager.Catch_exception(error, "Analyze_incoming_communication_packet");
+                return;
+            }
             response_data.Add(df.MessageTypeCase, df);
             incoming_packet_auto_reset_event.Set();
         }
@@ -354,7 +369,8 @@ namespace Server
             }
 
             // dfu start page
-            Start_dfu();
+            if (!Start_dfu())
+                return RkSoftwareProgrammerResultType.No_response;
 
             // This sets another case of the same DfuMessage. Protobuf oneof assignment replaces
             // the SetDfuTarget case set earlier, so only one request goes out.
@@ -491,7 +507,10 @@ namespace Server
                             }
                         }
                         else
+                        {
                             last_offset = fwXstatus.Offset;
+                            ff_repeate_counter = 0;
+                        }
 
 
                         // There is remaining bytes
@@ -534,6 +553,11 @@ namespace Server
                                     Dfu_message.SetFwXstatus.Status.Offset = 0;
                                 else
                                     Dfu_message.SetFwXstatus.Status.Offset = fwXstatus.BlockSize * (fwXstatus.Offset / fwXstatus.BlockSize) - fwXstatus.BlockSize;
+                                Dfu_message.SetFwXstatus.WhichFw = (FwType)file.target;
+                                Dfu_message.SetFwXstatus.Type = TransferType.Fbuff;
+                                Dfu_message.SetFwXstatus.Status.StartAddr = (uint)file.fbuff_offset;
+                                Dfu_message.SetFwXstatus.Status.CrcAtOffset = uint.MaxValue;
+                                Dfu_message.SetFwXstatus.Status.BlockSize = fwXstatus.BlockSize;
                                 Write_packet(build_message_packet(Dfu_message.ToByteArray()));
                                 if (incoming_packet_auto_reset_event.WaitOne(300))
                                 {
@@ -545,11 +569,6 @@ namespace Server
                                     return RkSoftwareProgrammerResultType.No_response;
                                 }
 
-                                Dfu_message.SetFwXstatus.WhichFw = (FwType)file.target;
-                                Dfu_message.SetFwXstatus.Type = TransferType.Fbuff;
-                                Dfu_message.SetFwXstatus.Status.StartAddr = (uint)file.fbuff_offset;
-                                Dfu_message.SetFwXstatus.Status.CrcAtOffset = uint.MaxValue;
-                                Dfu_message.SetFwXstatus.Status.BlockSize = fwXstatus.BlockSize;
                                 Write_packet(build_message_packet(Dfu_message.ToByteArray()));
                                 if (incoming_packet_auto_reset_event.WaitOne(300))
                                 {
@@ -643,7 +662,7 @@ namespace Server
                     {
                         // A reply that is not FwXstatus and carries an Error response means
                         // failure. Any other unexpected reply is reported as No_response.
-                        if(response_data.ElementAt(0).Value.Response.Val == ResponseType.Error)
+                        if(response_data.ElementAt(0).Value.Response?.Val == ResponseType.Error)
                             return RkSoftwareProgrammerResultType.Download_to_target_failed;
 
                         return RkSoftwareProgrammerResultType.No_response;
@@ -717,12 +736,15 @@ namespace Server
 
                 while (remaining_data < file.size)
                 {
-                // The stall counter reads fwXstatus as left by Download_to_flash_buffer, and this
-                // loop never updates it. After 2000 polls the upload fails.
-                if (last_offset == fwXstatus.Offset)
+                // The stall counter compares the polled target offset. After 2000 polls in a row
+                // with no move the upload fails.
+                if (last_offset == remaining_data)
                     ff_repeate_counter++;
                 else
-                    last_offset = fwXstatus.Offset;
+                {
+                    last_offset = (uint)remaining_data;
+                    ff_repeate_counter = 0;
+                }
 
                 if (ff_repeate_counter > 2000)
                 {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Server;
 using Xunit;
 
@@ -51,9 +52,11 @@ namespace Server.Tests
             using Process server = Start("src", "Server.dll", Directory_path, arguments);
             server.StandardInput.Write(script);
             server.StandardInput.Close();
-            string output = server.StandardOutput.ReadToEnd();
-            Assert.True(server.WaitForExit(60000));
-            return output;
+            Task<string> output = server.StandardOutput.ReadToEndAsync();
+            bool exited = server.WaitForExit(60000);
+            if (!exited) server.Kill();
+            Assert.True(exited, "the server did not end:\n" + output.Result);
+            return output.Result;
         }
 
         private static Process Start(string project, string assembly, string directory, string[] arguments)

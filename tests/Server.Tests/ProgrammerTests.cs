@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Server.Events;
@@ -83,6 +84,33 @@ namespace Server.Tests
             {
                 RkSoftwareProgrammer.Instance(ref bench.Device);
             }
+        }
+
+        [Fact]
+        public void A_second_link_handed_to_the_programmer_carries_the_update()
+        {
+            using Stand_in second = new Stand_in("usb", "COM8", "1.0.0");
+            CommunicationType link = new ComPort(new AutoResetEvent(false));
+            link.Update_port_parameters(Path.Combine(second.Directory_path, "COM8"), 57600);
+            Assert.True(link.Try_open());
+            try
+            {
+                RkSoftwareProgrammer.Instance(ref link);
+                byte[] image = Image();
+                Assert.Equal(RkSoftwareProgrammerResultType.Success, bench.Programmer.Download_to_flash_buffer(Fw_file(image, 5), image, false, true));
+            }
+            finally
+            {
+                RkSoftwareProgrammer.Instance(ref bench.Device);
+                link.Close();
+            }
+        }
+
+        [Fact]
+        public void A_frame_that_passes_the_checksum_but_is_no_dfu_message_is_dropped()
+        {
+            bench.Receive(RkSoftwareProgrammer.build_message_packet(new byte[] { 0xFF }));
+            Assert.False(RkSoftwareProgrammer.incoming_packet_auto_reset_event.WaitOne(500));
         }
 
         [Fact]
