@@ -604,7 +604,7 @@ namespace Server
         /// </summary>
         //===============================================================
         //===============================================================
-        public bool capsize_garden(bool open)
+        public bool Inverse_garden(bool open)
         {
             List<byte> config = new List<byte> { Convert.ToByte(open) };
 

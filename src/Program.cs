@@ -84,7 +84,7 @@ namespace Server
                     Print_result(ate.Ate_config_garden_type(Parse<AteAPI.GardenType>(words, 1)));
                     break;
                 case "inverse":
-                    Print_result(ate.capsize_garden(Parse_open(words, 1)));
+                    Print_result(ate.Inverse_garden(Parse_open(words, 1)));
                     break;
                 case "leds":
                     Print_result(ate.Open_leds((int)Parse<AteAPI.AteLeds>(words, 1), Parse_open(words, 2)));

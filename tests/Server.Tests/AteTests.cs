@@ -92,7 +92,7 @@ namespace Server.Tests
         {
             Assert.True(Ate.Close_all_gardens());
             Assert.True(Ate.Ate_config_garden(GardenType.A, GardenLength.One_hundred_meter, WireThickness.One_ohm, true));
-            Assert.True(Ate.capsize_garden(true));
+            Assert.True(Ate.Inverse_garden(true));
             Assert.Equal(new[] { 1, 1, 2 }, Ate_parameters().Take(3));
         }
 
