@@ -54,7 +54,7 @@ namespace Server
 
         private static List<int> crc_calc;
         private static int crc_place;
-        private static uint crc_offset;
+        private static uint crc_at_offset;
 
 
         public CommunicationType Communication_device;
@@ -128,7 +128,7 @@ namespace Server
         /// </summary>
         public void Incoming_communication_handler()
         {
-            byte prev_byte_value = 0;
+            byte byte_value = 0;
             int inComingBufferIndex = 0;
 
             byte[] messageData = new byte[505];
@@ -149,14 +149,14 @@ namespace Server
                     // device's cyclic buffer.
                     while (Communication_device.Receive_buffer_cyclic_index != inComingBufferIndex)
                     {
-                        prev_byte_value = Communication_device.Incomming_buffer[inComingBufferIndex];
+                        byte_value = Communication_device.Incomming_buffer[inComingBufferIndex];
                         inComingBufferIndex = (inComingBufferIndex + 1) % COM_INCOMING_BUFFER_BYTES_NUMBER_MAX;
 
                         switch (process_state)
                         {
                             case 0:
                                 // 0xAA
-                                if (prev_byte_value == 0xAA)
+                                if (byte_value == 0xAA)
                                 {
                                     // A new array is made for each frame so that no bytes from an
                                     // earlier frame stay behind in it.
@@ -167,24 +167,24 @@ namespace Server
                                     incoming_message_type = 0;
                                     incoming_message_type_counter = 0;
 
-                                    messageData[0] = prev_byte_value;
+                                    messageData[COM_PACKET_INDEX_START_BYTE] = byte_value;
                                     process_state = 1;
                                     packet_index++;
                                 }
                                 break;
 
                             case 1:
-                                // sixel
-                                messageData[1] = prev_byte_value;
+                                // length, high byte
+                                messageData[1] = byte_value;
                                 process_state = 2;
                                 packet_index++;
-                                payload_len = prev_byte_value;
+                                payload_len = byte_value;
                                 break;
 
                             case 2:
-                                //len,sixel
+                                // length, low byte
                                 process_state = 3;
-                                messageData[packet_index] = prev_byte_value;
+                                messageData[packet_index] = byte_value;
                                 // The payload length is rebuilt from bytes 1 and 2 using the same
                                 // byte order that build_message_packet writes with
                                 // Convert_short_value_to_byte_array.
@@ -195,26 +195,25 @@ namespace Server
                             case 3:
                                 //id
                                 process_state = 4;
-                                messageData[packet_index] = prev_byte_value;
+                                messageData[packet_index] = byte_value;
                                 packet_index++;
                                 break;
 
                             case 4:
                                 process_state = 5;
-                                messageData[packet_index] = prev_byte_value;
+                                messageData[packet_index] = byte_value;
                                 packet_index++;
                                 break;
                             case 5:
-                                messageData[packet_index] = prev_byte_value;
-                                uint byte_rx = (uint)prev_byte_value;
+                                messageData[packet_index] = byte_value;
                                 // The third id byte has to be 50, the value Get_id(3) puts last
                                 // and the id that Encode is seeded with. On any other value the
                                 // parser drops back to hunting for 0xAA.
-                                if (byte_rx == 50)
+                                if (byte_value == 50)
                                 {
                                     packet_index++;
                                     process_state = 6;
-                                    incoming_message_type = prev_byte_value;
+                                    incoming_message_type = byte_value;
                                 }
                                 else
                                 {
@@ -228,7 +227,7 @@ namespace Server
                                 // dropped.
                                 if (packet_index < 505)
                                 {
-                                    messageData[packet_index] = prev_byte_value;
+                                    messageData[packet_index] = byte_value;
                                     packet_index++;
 
                                     // all data recevied
@@ -236,13 +235,12 @@ namespace Server
                                     {
                                         process_state = 0;
                                         packet_index = 0;
-                                        List<byte> message_parameter = new List<byte>();
-                                        message_parameter = messageData.Skip(6).Take(payload_len).ToList();
+                                        List<byte> message_parameter = messageData.Skip(6).Take(payload_len).ToList();
 
                                         // When the checksum does not match, the frame is dropped
                                         // without any signal, so the waiting sender times out
                                         // instead of seeing an error.
-                                        if (messageData[payload_len + 6] == RkSoftwareProgrammerCrc.Encode((int)incoming_message_type, message_parameter))
+                                        if (messageData[payload_len + 6] == RkSoftwareProgrammerCrc.Encode(incoming_message_type, message_parameter))
                                         {
                                             Analyze_incoming_communication_packet(messageData, message_parameter);
                                         }
@@ -531,7 +529,7 @@ namespace Server
                                 byte[] temp = file_data.Skip(file.start_addr).Take((int)fwXstatus.Offset).ToArray();
 
                                 if (file.STM32 == 1)
-                                    crc_offset = crc.Crc_compute(temp, ref crc_place, ref crc_calc, "stm32fast", "big");
+                                    crc_at_offset = crc.Crc_compute(temp, ref crc_place, ref crc_calc, "stm32fast", "big");
 
                             }
 
@@ -540,7 +538,7 @@ namespace Server
                             // offset under one block restarts at 0; otherwise it goes back to one
                             // block before the last whole block. For example, offset 12288 with a
                             // 4096-byte block restarts at 8192.
-                            if (crc_offset != fwXstatus.CrcAtOffset && check_crc_per_block)
+                            if (crc_at_offset != fwXstatus.CrcAtOffset && check_crc_per_block)
                             {
                                 crc_place = 0;
                                 crc_calc = new List<int>();
@@ -620,19 +618,19 @@ namespace Server
                                     Dfu_message.Data.Data_ = ByteString.CopyFrom(temp.ToArray());
 
 
-                                    bool no_data_recveid = false;
+                                    bool is_data_received = false;
                                     for (int retry = 0; retry < 3; retry++)
                                     {
                                         Write_packet(build_message_packet(Dfu_message.ToByteArray()));
                                         if (incoming_packet_auto_reset_event.WaitOne(3000))
                                         {
                                             // got response
-                                            no_data_recveid = true;
+                                            is_data_received = true;
                                             break;
                                         }
                                     }
 
-                                    if (!no_data_recveid)
+                                    if (!is_data_received)
                                         return RkSoftwareProgrammerResultType.No_response;
 
 
@@ -732,17 +730,17 @@ namespace Server
 
             int ff_repeate_counter = 0;
             uint last_offset = 0;
-            int remaining_data = 0;
+            int offset = 0;
 
-                while (remaining_data < file.size)
+                while (offset < file.size)
                 {
                 // The stall counter compares the polled target offset. After 2000 polls in a row
                 // with no move the upload fails.
-                if (last_offset == remaining_data)
+                if (last_offset == offset)
                     ff_repeate_counter++;
                 else
                 {
-                    last_offset = (uint)remaining_data;
+                    last_offset = (uint)offset;
                     ff_repeate_counter = 0;
                 }
 
@@ -753,7 +751,7 @@ namespace Server
 
                 // The bar is the target offset as a percentage of the size. For example, 4096 of
                 // 16384 shows 25.
-                double bar = (double)(remaining_data * 100) / file.size;
+                double bar = (double)(offset * 100) / file.size;
 
 
                 Manager.Publish(new UpdateProgressBarEvent(GlobalVariables.ProcesState.burn, bar, "Upload burning file to " + ((FwType)file.target).ToString()));
@@ -770,7 +768,7 @@ namespace Server
 
                     if (response_data.ElementAt(0).Key == DfuMessage.MessageTypeOneofCase.FwXstatus)
                     {
-                        remaining_data = (int)response_data.ElementAt(0).Value.FwXstatus.Offset;
+                        offset = (int)response_data.ElementAt(0).Value.FwXstatus.Offset;
                     }
                     else
                     {
@@ -784,12 +782,12 @@ namespace Server
                     return RkSoftwareProgrammerResultType.No_response;
                 }
 
-                if (remaining_data < file.size)
+                if (offset < file.size)
                     Thread.Sleep(700);
 
             }
 
-            if (remaining_data >= file.size)
+            if (offset >= file.size)
             {
                 if (response_data.ElementAt(0).Value.FwXstatus.CrcAtOffset == file.crc)
                 {
