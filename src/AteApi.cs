@@ -539,9 +539,9 @@ namespace Server
             // The count byte above also wraps.
             for (byte i = 0; i < ports.Count; i++)
             {
-                config.Add((byte)1);
+                config.Add(1);
                 config.Add(ports.ElementAt(i));//port output
-                config.Add((byte)0);//reserve                
+                config.Add(0);//reserve                
                 config.Add(Convert.ToByte(open));
             }
             if (Robot_send_miscellaneous(
@@ -576,9 +576,9 @@ namespace Server
             config.Add((byte)ports.Count);            
             for (byte i = 0; i < ports.Count; i++)
             {
-                config.Add((byte)1);
+                config.Add(1);
                 config.Add(ports.ElementAt(i));//port output
-                config.Add((byte)0);//reserve
+                config.Add(0);//reserve
                 config.Add(Convert.ToByte(input));
             }
             if (Robot_send_miscellaneous(

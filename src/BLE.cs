@@ -131,11 +131,11 @@ namespace Server
                     pck,
                     0);
 
-                bool is_open = Try_open();
+                Try_open();
 
                 // The results of open and write are not checked. If either fails, the sleep still
                 // runs and the current list is returned.
-                bool is_write_seccess = Write(pck, 0, 6);
+                Write(pck, 0, 6);
 
                 // The reply is collected on the serial event thread during this fixed five second
                 // wait. The list is returned as it stands when the wait ends.

@@ -277,8 +277,8 @@ namespace Server
         {
             List<String> ports = new List<String>();
             // This is the WMI query for Plug and Play devices in the Ports device class.
-            ManagementObjectSearcher deviceEventWatcher = new ManagementObjectSearcher(@"root\cimv2", @"SELECT * FROM Win32_PnPEntity WHERE ClassGuid=""{4d36e978-e325-11ce-bfc1-08002be10318}""");
-            foreach (ManagementObject device in deviceEventWatcher.Get())
+            ManagementObjectSearcher device_searcher = new ManagementObjectSearcher(@"root\cimv2", @"SELECT * FROM Win32_PnPEntity WHERE ClassGuid=""{4d36e978-e325-11ce-bfc1-08002be10318}""");
+            foreach (ManagementObject device in device_searcher.Get())
             {
 
                 // Only devices whose caption contains "STMicro" are kept as robot ports.
